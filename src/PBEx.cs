@@ -261,8 +261,9 @@ class PBEx
     }
 
     /// <summary>
-    /// If ID is -1, the first slot that has never been created is taken, and its index is returned
-    /// on success. Otherwise 1 means success. 0 means failure, with the message in ErrorOutput.
+    /// If ID is -1, the first slot from 1 on that has never been created is taken, and its index is
+    /// returned on success; slot 0 is never handed out this way, so its index cannot be read as
+    /// failure. Otherwise 1 means success. 0 means failure, with the message in ErrorOutput.
     /// </summary>
     public static int OpenMTP(int ID, [MarshalAs(UnmanagedType.LPWStr)]string DeviceName, System.IntPtr ErrorOutput)
     {
@@ -271,13 +272,14 @@ class PBEx
             System.AppDomain.CurrentDomain.AssemblyResolve += new ResolveEventHandler(PBEx.CurrentDomain_AssemblyResolve);
             string Result = "";
             bool NewID = false;
-            // If all 1000 slots exist, ID stays -1. The array access in _OpenMTP then throws and
+            // If slots 1 to 999 all exist, ID stays -1. The array access in _OpenMTP then throws and
             // is reported as an error.
             if (ID == -1)
             {
-                // Slots closed by CloseMTP stay non-null, so this search never hands them out
-                // again. They can only be reused by passing their ID explicitly.
-                for(int i=0; i<PBIDObject.Length; i++)
+                // The search starts at 1, because 0 is the failure value. Slot 0, and slots closed
+                // by CloseMTP, which stay non-null, are never handed out by this search. They can
+                // only be used by passing their ID explicitly.
+                for(int i=1; i<PBIDObject.Length; i++)
                 {
                     if(PBIDObject[i] == null)
                     {
@@ -485,7 +487,7 @@ class PBEx
         try
         {
             // Only the last path segment is returned. For example, "\Phone\DCIM" becomes "DCIM".
-            System.Byte[] MTPDEName_Output = System.Text.Encoding.Unicode.GetBytes(Path.GetFileName(PBIDObject[ID].Files[PBIDObject[ID].CurrentArrayPosition_Files].Name) + "\0");
+            System.Byte[] MTPDEName_Output = System.Text.Encoding.Unicode.GetBytes(Path.GetFileName(PBIDObject[ID].Files[PBIDObject[ID].CurrentArrayPosition_Files].Name.Replace('\\', Path.DirectorySeparatorChar)) + "\0");
             System.Runtime.InteropServices.Marshal.Copy(MTPDEName_Output, 0, Output, MTPDEName_Output.Length);
             return 1;
         }

@@ -15,7 +15,8 @@ static class Host
 
     public static (long Result, string Output, string Error) Call(string name, params object[] args)
     {
-        ParameterInfo[] parameters = PBEx.GetMethod(name).GetParameters();
+        MethodInfo function = PBEx.GetMethod(name);
+        ParameterInfo[] parameters = function.GetParameters();
         object[] values = new object[parameters.Length];
         Dictionary<string, IntPtr> buffers = new Dictionary<string, IntPtr>();
         int next = 0;
@@ -34,7 +35,7 @@ static class Host
         }
         try
         {
-            long result = Convert.ToInt64(PBEx.GetMethod(name).Invoke(null, values));
+            long result = Convert.ToInt64(function.Invoke(null, values));
             return (result, Read(buffers, "Output"), Read(buffers, "ErrorOutput"));
         }
         finally

@@ -67,7 +67,7 @@ class PBEx
         // MediaDevices matches.
         if (args.Name.Substring(0, args.Name.IndexOf(",")) == "MediaDevices")
         {
-            Stream MediaDevicesStream = Assembly.GetExecutingAssembly().GetManifestResourceStream("PBEx.MediaDevices.dll");
+            using Stream MediaDevicesStream = Assembly.GetExecutingAssembly().GetManifestResourceStream("PBEx.MediaDevices.dll");
             byte[] ba = new byte[MediaDevicesStream.Length];
             // The whole resource is read into memory before Assembly.Load, which needs the
             // complete image.
@@ -121,7 +121,9 @@ class PBEx
         try
         {
             // This must run before _ExamineMTP is called, because that method is the first to
-            // touch MediaDevices types.
+            // touch MediaDevices types. Removing the handler first keeps a single subscription
+            // however often the host calls this.
+            System.AppDomain.CurrentDomain.AssemblyResolve -= new ResolveEventHandler(PBEx.CurrentDomain_AssemblyResolve);
             System.AppDomain.CurrentDomain.AssemblyResolve += new ResolveEventHandler(PBEx.CurrentDomain_AssemblyResolve);
             string Result = "";
             Result = _ExamineMTP();
@@ -233,9 +235,10 @@ class PBEx
     }
 
     /// <summary>
-    /// Reuses an existing slot object and its Files list, replacing only the device. If several
+    /// Reuses an existing slot object and its Files list, replacing only the device; a device the
+    /// slot still holds is disconnected and disposed once the new one is found. If several
     /// devices share a friendly name, the first one enumerated is taken. No match makes First
-    /// throw, and that comes back as error text.
+    /// throw before any device is released, and that comes back as error text.
     /// </summary>
     public static string _OpenMTP(int ID, string DeviceName)
     {
@@ -250,7 +253,13 @@ class PBEx
                 PBIDObject[ID].Files = new List<Files>();
             }
             var devices = MediaDevice.GetDevices();
-            PBIDObject[ID].Device = devices.First(d => d.FriendlyName == DeviceName);
+            MediaDevice Device = devices.First(d => d.FriendlyName == DeviceName);
+            if (PBIDObject[ID].Device != null)
+            {
+                PBIDObject[ID].Device.Disconnect();
+                PBIDObject[ID].Device.Dispose();
+            }
+            PBIDObject[ID].Device = Device;
             PBIDObject[ID].Device.Connect();
             return "NoError";
         }
@@ -269,6 +278,7 @@ class PBEx
     {
         try
         {
+            System.AppDomain.CurrentDomain.AssemblyResolve -= new ResolveEventHandler(PBEx.CurrentDomain_AssemblyResolve);
             System.AppDomain.CurrentDomain.AssemblyResolve += new ResolveEventHandler(PBEx.CurrentDomain_AssemblyResolve);
             string Result = "";
             bool NewID = false;

@@ -417,11 +417,11 @@ class PBEx
                     IsDirectory = true,
                 });
             }
-            foreach (var tmp_Filesv in FilesDevice)
+            foreach (var tmp_File in FilesDevice)
             {
                 PBIDObject[ID].Files.Add(new Files()
                 {
-                    Name = tmp_Filesv.ToString(),
+                    Name = tmp_File.ToString(),
                     IsDirectory = false,
                 });
             }

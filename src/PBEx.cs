@@ -129,28 +129,28 @@ class PBEx
             Result = _ExamineMTP();
             if (Result.Substring(0, 6) == "Error:")
             {
-                string ErrorNr = Result.ToString();
+                string ErrorMessage = Result.ToString();
                 // The 120-character cap includes the "Error: " prefix. With the added terminator,
                 // at most 242 bytes are written.
-                if (ErrorNr.Length > 120)
+                if (ErrorMessage.Length > 120)
                 {
-                    ErrorNr = ErrorNr.Substring(0, 120);
+                    ErrorMessage = ErrorMessage.Substring(0, 120);
                 }
-                System.Byte[] ErrorNr_Output = System.Text.Encoding.Unicode.GetBytes(ErrorNr + "\0");
-                System.Runtime.InteropServices.Marshal.Copy(ErrorNr_Output, 0, ErrorOutput, ErrorNr_Output.Length);
+                System.Byte[] ErrorMessage_Output = System.Text.Encoding.Unicode.GetBytes(ErrorMessage + "\0");
+                System.Runtime.InteropServices.Marshal.Copy(ErrorMessage_Output, 0, ErrorOutput, ErrorMessage_Output.Length);
                 return 0;
             }
             return 1;
         }
         catch (Exception ex)
         {
-            string ErrorNr = ex.Message.ToString();
-            if (ErrorNr.Length > 120)
+            string ErrorMessage = ex.Message.ToString();
+            if (ErrorMessage.Length > 120)
             {
-                ErrorNr = ErrorNr.Substring(0, 120);
+                ErrorMessage = ErrorMessage.Substring(0, 120);
             }
-            System.Byte[] ErrorNr_Output = System.Text.Encoding.Unicode.GetBytes(ErrorNr + "\0");
-            System.Runtime.InteropServices.Marshal.Copy(ErrorNr_Output, 0, ErrorOutput, ErrorNr_Output.Length);
+            System.Byte[] ErrorMessage_Output = System.Text.Encoding.Unicode.GetBytes(ErrorMessage + "\0");
+            System.Runtime.InteropServices.Marshal.Copy(ErrorMessage_Output, 0, ErrorOutput, ErrorMessage_Output.Length);
             return 0;
         }
     }
@@ -173,13 +173,13 @@ class PBEx
         }
         catch (Exception ex)
         {
-            string ErrorNr = ex.Message.ToString();
-            if (ErrorNr.Length > 120)
+            string ErrorMessage = ex.Message.ToString();
+            if (ErrorMessage.Length > 120)
             {
-                ErrorNr = ErrorNr.Substring(0, 120);
+                ErrorMessage = ErrorMessage.Substring(0, 120);
             }
-            System.Byte[] ErrorNr_Output = System.Text.Encoding.Unicode.GetBytes(ErrorNr + "\0");
-            System.Runtime.InteropServices.Marshal.Copy(ErrorNr_Output, 0, ErrorOutput, ErrorNr_Output.Length);
+            System.Byte[] ErrorMessage_Output = System.Text.Encoding.Unicode.GetBytes(ErrorMessage + "\0");
+            System.Runtime.InteropServices.Marshal.Copy(ErrorMessage_Output, 0, ErrorOutput, ErrorMessage_Output.Length);
             return 0;
         }
     }
@@ -197,13 +197,13 @@ class PBEx
         }
         catch (Exception ex)
         {
-            string ErrorNr = ex.Message.ToString();
-            if (ErrorNr.Length > 120)
+            string ErrorMessage = ex.Message.ToString();
+            if (ErrorMessage.Length > 120)
             {
-                ErrorNr = ErrorNr.Substring(0, 120);
+                ErrorMessage = ErrorMessage.Substring(0, 120);
             }
-            System.Byte[] ErrorNr_Output = System.Text.Encoding.Unicode.GetBytes(ErrorNr + "\0");
-            System.Runtime.InteropServices.Marshal.Copy(ErrorNr_Output, 0, ErrorOutput, ErrorNr_Output.Length);
+            System.Byte[] ErrorMessage_Output = System.Text.Encoding.Unicode.GetBytes(ErrorMessage + "\0");
+            System.Runtime.InteropServices.Marshal.Copy(ErrorMessage_Output, 0, ErrorOutput, ErrorMessage_Output.Length);
             return 0;
         }
     }
@@ -223,13 +223,13 @@ class PBEx
         }
         catch (Exception ex)
         {
-            string ErrorNr = ex.Message.ToString();
-            if (ErrorNr.Length > 120)
+            string ErrorMessage = ex.Message.ToString();
+            if (ErrorMessage.Length > 120)
             {
-                ErrorNr = ErrorNr.Substring(0, 120);
+                ErrorMessage = ErrorMessage.Substring(0, 120);
             }
-            System.Byte[] ErrorNr_Output = System.Text.Encoding.Unicode.GetBytes(ErrorNr + "\0");
-            System.Runtime.InteropServices.Marshal.Copy(ErrorNr_Output, 0, ErrorOutput, ErrorNr_Output.Length);
+            System.Byte[] ErrorMessage_Output = System.Text.Encoding.Unicode.GetBytes(ErrorMessage + "\0");
+            System.Runtime.InteropServices.Marshal.Copy(ErrorMessage_Output, 0, ErrorOutput, ErrorMessage_Output.Length);
             return 0;
         }
     }
@@ -302,13 +302,13 @@ class PBEx
             Result = _OpenMTP(ID, DeviceName);
             if (Result.Substring(0, 6) == "Error:")
             {
-                string ErrorNr = Result.ToString();
-                if (ErrorNr.Length > 120)
+                string ErrorMessage = Result.ToString();
+                if (ErrorMessage.Length > 120)
                 {
-                    ErrorNr = ErrorNr.Substring(0, 120);
+                    ErrorMessage = ErrorMessage.Substring(0, 120);
                 }
-                System.Byte[] ErrorNr_Output = System.Text.Encoding.Unicode.GetBytes(ErrorNr + "\0");
-                System.Runtime.InteropServices.Marshal.Copy(ErrorNr_Output, 0, ErrorOutput, ErrorNr_Output.Length);
+                System.Byte[] ErrorMessage_Output = System.Text.Encoding.Unicode.GetBytes(ErrorMessage + "\0");
+                System.Runtime.InteropServices.Marshal.Copy(ErrorMessage_Output, 0, ErrorOutput, ErrorMessage_Output.Length);
                 return 0;
             }
             if(NewID)
@@ -319,13 +319,13 @@ class PBEx
         }
         catch (Exception ex)
         {
-            string ErrorNr = ex.Message.ToString();
-            if (ErrorNr.Length > 120)
+            string ErrorMessage = ex.Message.ToString();
+            if (ErrorMessage.Length > 120)
             {
-                ErrorNr = ErrorNr.Substring(0, 120);
+                ErrorMessage = ErrorMessage.Substring(0, 120);
             }
-            System.Byte[] ErrorNr_Output = System.Text.Encoding.Unicode.GetBytes(ErrorNr + "\0");
-            System.Runtime.InteropServices.Marshal.Copy(ErrorNr_Output, 0, ErrorOutput, ErrorNr_Output.Length);
+            System.Byte[] ErrorMessage_Output = System.Text.Encoding.Unicode.GetBytes(ErrorMessage + "\0");
+            System.Runtime.InteropServices.Marshal.Copy(ErrorMessage_Output, 0, ErrorOutput, ErrorMessage_Output.Length);
             return 0;
         }
     }
@@ -347,13 +347,13 @@ class PBEx
         }
         catch (Exception ex)
         {
-            string ErrorNr = ex.Message.ToString();
-            if (ErrorNr.Length > 120)
+            string ErrorMessage = ex.Message.ToString();
+            if (ErrorMessage.Length > 120)
             {
-                ErrorNr = ErrorNr.Substring(0, 120);
+                ErrorMessage = ErrorMessage.Substring(0, 120);
             }
-            System.Byte[] ErrorNr_Output = System.Text.Encoding.Unicode.GetBytes(ErrorNr + "\0");
-            System.Runtime.InteropServices.Marshal.Copy(ErrorNr_Output, 0, ErrorOutput, ErrorNr_Output.Length);
+            System.Byte[] ErrorMessage_Output = System.Text.Encoding.Unicode.GetBytes(ErrorMessage + "\0");
+            System.Runtime.InteropServices.Marshal.Copy(ErrorMessage_Output, 0, ErrorOutput, ErrorMessage_Output.Length);
             return 0;
         }
     }
@@ -378,13 +378,13 @@ class PBEx
         }
         catch (Exception ex)
         {
-            string ErrorNr = ex.Message.ToString();
-            if (ErrorNr.Length > 120)
+            string ErrorMessage = ex.Message.ToString();
+            if (ErrorMessage.Length > 120)
             {
-                ErrorNr = ErrorNr.Substring(0, 120);
+                ErrorMessage = ErrorMessage.Substring(0, 120);
             }
-            System.Byte[] ErrorNr_Output = System.Text.Encoding.Unicode.GetBytes(ErrorNr + "\0");
-            System.Runtime.InteropServices.Marshal.Copy(ErrorNr_Output, 0, ErrorOutput, ErrorNr_Output.Length);
+            System.Byte[] ErrorMessage_Output = System.Text.Encoding.Unicode.GetBytes(ErrorMessage + "\0");
+            System.Runtime.InteropServices.Marshal.Copy(ErrorMessage_Output, 0, ErrorOutput, ErrorMessage_Output.Length);
             return 0;
         }
     }
@@ -429,13 +429,13 @@ class PBEx
         }
         catch (Exception ex)
         {
-            string ErrorNr = ex.Message.ToString();
-            if (ErrorNr.Length > 120)
+            string ErrorMessage = ex.Message.ToString();
+            if (ErrorMessage.Length > 120)
             {
-                ErrorNr = ErrorNr.Substring(0, 120);
+                ErrorMessage = ErrorMessage.Substring(0, 120);
             }
-            System.Byte[] ErrorNr_Output = System.Text.Encoding.Unicode.GetBytes(ErrorNr + "\0");
-            System.Runtime.InteropServices.Marshal.Copy(ErrorNr_Output, 0, ErrorOutput, ErrorNr_Output.Length);
+            System.Byte[] ErrorMessage_Output = System.Text.Encoding.Unicode.GetBytes(ErrorMessage + "\0");
+            System.Runtime.InteropServices.Marshal.Copy(ErrorMessage_Output, 0, ErrorOutput, ErrorMessage_Output.Length);
             return 0;
         }
     }
@@ -453,13 +453,13 @@ class PBEx
         }
         catch (Exception ex)
         {
-            string ErrorNr = ex.Message.ToString();
-            if (ErrorNr.Length > 120)
+            string ErrorMessage = ex.Message.ToString();
+            if (ErrorMessage.Length > 120)
             {
-                ErrorNr = ErrorNr.Substring(0, 120);
+                ErrorMessage = ErrorMessage.Substring(0, 120);
             }
-            System.Byte[] ErrorNr_Output = System.Text.Encoding.Unicode.GetBytes(ErrorNr + "\0");
-            System.Runtime.InteropServices.Marshal.Copy(ErrorNr_Output, 0, ErrorOutput, ErrorNr_Output.Length);
+            System.Byte[] ErrorMessage_Output = System.Text.Encoding.Unicode.GetBytes(ErrorMessage + "\0");
+            System.Runtime.InteropServices.Marshal.Copy(ErrorMessage_Output, 0, ErrorOutput, ErrorMessage_Output.Length);
             return 0;
         }
     }
@@ -481,13 +481,13 @@ class PBEx
         }
         catch (Exception ex)
         {
-            string ErrorNr = ex.Message.ToString();
-            if (ErrorNr.Length > 120)
+            string ErrorMessage = ex.Message.ToString();
+            if (ErrorMessage.Length > 120)
             {
-                ErrorNr = ErrorNr.Substring(0, 120);
+                ErrorMessage = ErrorMessage.Substring(0, 120);
             }
-            System.Byte[] ErrorNr_Output = System.Text.Encoding.Unicode.GetBytes(ErrorNr + "\0");
-            System.Runtime.InteropServices.Marshal.Copy(ErrorNr_Output, 0, ErrorOutput, ErrorNr_Output.Length);
+            System.Byte[] ErrorMessage_Output = System.Text.Encoding.Unicode.GetBytes(ErrorMessage + "\0");
+            System.Runtime.InteropServices.Marshal.Copy(ErrorMessage_Output, 0, ErrorOutput, ErrorMessage_Output.Length);
             return 0;
         }
     }
@@ -503,13 +503,13 @@ class PBEx
         }
         catch (Exception ex)
         {
-            string ErrorNr = ex.Message.ToString();
-            if (ErrorNr.Length > 120)
+            string ErrorMessage = ex.Message.ToString();
+            if (ErrorMessage.Length > 120)
             {
-                ErrorNr = ErrorNr.Substring(0, 120);
+                ErrorMessage = ErrorMessage.Substring(0, 120);
             }
-            System.Byte[] ErrorNr_Output = System.Text.Encoding.Unicode.GetBytes(ErrorNr + "\0");
-            System.Runtime.InteropServices.Marshal.Copy(ErrorNr_Output, 0, ErrorOutput, ErrorNr_Output.Length);
+            System.Byte[] ErrorMessage_Output = System.Text.Encoding.Unicode.GetBytes(ErrorMessage + "\0");
+            System.Runtime.InteropServices.Marshal.Copy(ErrorMessage_Output, 0, ErrorOutput, ErrorMessage_Output.Length);
             return 0;
         }
     }
@@ -531,13 +531,13 @@ class PBEx
         }
         catch (Exception ex)
         {
-            string ErrorNr = ex.Message.ToString();
-            if (ErrorNr.Length > 120)
+            string ErrorMessage = ex.Message.ToString();
+            if (ErrorMessage.Length > 120)
             {
-                ErrorNr = ErrorNr.Substring(0, 120);
+                ErrorMessage = ErrorMessage.Substring(0, 120);
             }
-            System.Byte[] ErrorNr_Output = System.Text.Encoding.Unicode.GetBytes(ErrorNr + "\0");
-            System.Runtime.InteropServices.Marshal.Copy(ErrorNr_Output, 0, ErrorOutput, ErrorNr_Output.Length);
+            System.Byte[] ErrorMessage_Output = System.Text.Encoding.Unicode.GetBytes(ErrorMessage + "\0");
+            System.Runtime.InteropServices.Marshal.Copy(ErrorMessage_Output, 0, ErrorOutput, ErrorMessage_Output.Length);
             return 0;
         }
     }
@@ -552,13 +552,13 @@ class PBEx
         }
         catch (Exception ex)
         {
-            string ErrorNr = ex.Message.ToString();
-            if (ErrorNr.Length > 120)
+            string ErrorMessage = ex.Message.ToString();
+            if (ErrorMessage.Length > 120)
             {
-                ErrorNr = ErrorNr.Substring(0, 120);
+                ErrorMessage = ErrorMessage.Substring(0, 120);
             }
-            System.Byte[] ErrorNr_Output = System.Text.Encoding.Unicode.GetBytes(ErrorNr + "\0");
-            System.Runtime.InteropServices.Marshal.Copy(ErrorNr_Output, 0, ErrorOutput, ErrorNr_Output.Length);
+            System.Byte[] ErrorMessage_Output = System.Text.Encoding.Unicode.GetBytes(ErrorMessage + "\0");
+            System.Runtime.InteropServices.Marshal.Copy(ErrorMessage_Output, 0, ErrorOutput, ErrorMessage_Output.Length);
             return 0;
         }
     }
@@ -579,13 +579,13 @@ class PBEx
         }
         catch (Exception ex)
         {
-            string ErrorNr = ex.Message.ToString();
-            if (ErrorNr.Length > 120)
+            string ErrorMessage = ex.Message.ToString();
+            if (ErrorMessage.Length > 120)
             {
-                ErrorNr = ErrorNr.Substring(0, 120);
+                ErrorMessage = ErrorMessage.Substring(0, 120);
             }
-            System.Byte[] ErrorNr_Output = System.Text.Encoding.Unicode.GetBytes(ErrorNr + "\0");
-            System.Runtime.InteropServices.Marshal.Copy(ErrorNr_Output, 0, ErrorOutput, ErrorNr_Output.Length);
+            System.Byte[] ErrorMessage_Output = System.Text.Encoding.Unicode.GetBytes(ErrorMessage + "\0");
+            System.Runtime.InteropServices.Marshal.Copy(ErrorMessage_Output, 0, ErrorOutput, ErrorMessage_Output.Length);
             return 0;
         }
     }
@@ -602,13 +602,13 @@ class PBEx
         }
         catch (Exception ex)
         {
-            string ErrorNr = ex.Message.ToString();
-            if (ErrorNr.Length > 120)
+            string ErrorMessage = ex.Message.ToString();
+            if (ErrorMessage.Length > 120)
             {
-                ErrorNr = ErrorNr.Substring(0, 120);
+                ErrorMessage = ErrorMessage.Substring(0, 120);
             }
-            System.Byte[] ErrorNr_Output = System.Text.Encoding.Unicode.GetBytes(ErrorNr + "\0");
-            System.Runtime.InteropServices.Marshal.Copy(ErrorNr_Output, 0, ErrorOutput, ErrorNr_Output.Length);
+            System.Byte[] ErrorMessage_Output = System.Text.Encoding.Unicode.GetBytes(ErrorMessage + "\0");
+            System.Runtime.InteropServices.Marshal.Copy(ErrorMessage_Output, 0, ErrorOutput, ErrorMessage_Output.Length);
             return 0;
         }
     }
@@ -636,13 +636,13 @@ class PBEx
         }
         catch (Exception ex)
         {
-            string ErrorNr = ex.Message.ToString();
-            if (ErrorNr.Length > 120)
+            string ErrorMessage = ex.Message.ToString();
+            if (ErrorMessage.Length > 120)
             {
-                ErrorNr = ErrorNr.Substring(0, 120);
+                ErrorMessage = ErrorMessage.Substring(0, 120);
             }
-            System.Byte[] ErrorNr_Output = System.Text.Encoding.Unicode.GetBytes(ErrorNr + "\0");
-            System.Runtime.InteropServices.Marshal.Copy(ErrorNr_Output, 0, ErrorOutput, ErrorNr_Output.Length);
+            System.Byte[] ErrorMessage_Output = System.Text.Encoding.Unicode.GetBytes(ErrorMessage + "\0");
+            System.Runtime.InteropServices.Marshal.Copy(ErrorMessage_Output, 0, ErrorOutput, ErrorMessage_Output.Length);
             return 0;
         }
     }
@@ -660,13 +660,13 @@ class PBEx
         }
         catch (Exception ex)
         {
-            string ErrorNr = ex.Message.ToString();
-            if (ErrorNr.Length > 120)
+            string ErrorMessage = ex.Message.ToString();
+            if (ErrorMessage.Length > 120)
             {
-                ErrorNr = ErrorNr.Substring(0, 120);
+                ErrorMessage = ErrorMessage.Substring(0, 120);
             }
-            System.Byte[] ErrorNr_Output = System.Text.Encoding.Unicode.GetBytes(ErrorNr + "\0");
-            System.Runtime.InteropServices.Marshal.Copy(ErrorNr_Output, 0, ErrorOutput, ErrorNr_Output.Length);
+            System.Byte[] ErrorMessage_Output = System.Text.Encoding.Unicode.GetBytes(ErrorMessage + "\0");
+            System.Runtime.InteropServices.Marshal.Copy(ErrorMessage_Output, 0, ErrorOutput, ErrorMessage_Output.Length);
             return 0;
         }
     }
@@ -680,13 +680,13 @@ class PBEx
         }
         catch (Exception ex)
         {
-            string ErrorNr = ex.Message.ToString();
-            if (ErrorNr.Length > 120)
+            string ErrorMessage = ex.Message.ToString();
+            if (ErrorMessage.Length > 120)
             {
-                ErrorNr = ErrorNr.Substring(0, 120);
+                ErrorMessage = ErrorMessage.Substring(0, 120);
             }
-            System.Byte[] ErrorNr_Output = System.Text.Encoding.Unicode.GetBytes(ErrorNr + "\0");
-            System.Runtime.InteropServices.Marshal.Copy(ErrorNr_Output, 0, ErrorOutput, ErrorNr_Output.Length);
+            System.Byte[] ErrorMessage_Output = System.Text.Encoding.Unicode.GetBytes(ErrorMessage + "\0");
+            System.Runtime.InteropServices.Marshal.Copy(ErrorMessage_Output, 0, ErrorOutput, ErrorMessage_Output.Length);
             return 0;
         }
     }
@@ -705,13 +705,13 @@ class PBEx
         }
         catch (Exception ex)
         {
-            string ErrorNr = ex.Message.ToString();
-            if (ErrorNr.Length > 120)
+            string ErrorMessage = ex.Message.ToString();
+            if (ErrorMessage.Length > 120)
             {
-                ErrorNr = ErrorNr.Substring(0, 120);
+                ErrorMessage = ErrorMessage.Substring(0, 120);
             }
-            System.Byte[] ErrorNr_Output = System.Text.Encoding.Unicode.GetBytes(ErrorNr + "\0");
-            System.Runtime.InteropServices.Marshal.Copy(ErrorNr_Output, 0, ErrorOutput, ErrorNr_Output.Length);
+            System.Byte[] ErrorMessage_Output = System.Text.Encoding.Unicode.GetBytes(ErrorMessage + "\0");
+            System.Runtime.InteropServices.Marshal.Copy(ErrorMessage_Output, 0, ErrorOutput, ErrorMessage_Output.Length);
             return 0;
         }
     }
@@ -726,13 +726,13 @@ class PBEx
         }
         catch (Exception ex)
         {
-            string ErrorNr = ex.Message.ToString();
-            if (ErrorNr.Length > 120)
+            string ErrorMessage = ex.Message.ToString();
+            if (ErrorMessage.Length > 120)
             {
-                ErrorNr = ErrorNr.Substring(0, 120);
+                ErrorMessage = ErrorMessage.Substring(0, 120);
             }
-            System.Byte[] ErrorNr_Output = System.Text.Encoding.Unicode.GetBytes(ErrorNr + "\0");
-            System.Runtime.InteropServices.Marshal.Copy(ErrorNr_Output, 0, ErrorOutput, ErrorNr_Output.Length);
+            System.Byte[] ErrorMessage_Output = System.Text.Encoding.Unicode.GetBytes(ErrorMessage + "\0");
+            System.Runtime.InteropServices.Marshal.Copy(ErrorMessage_Output, 0, ErrorOutput, ErrorMessage_Output.Length);
             return 0;
         }
     }
@@ -749,13 +749,13 @@ class PBEx
         }
         catch (Exception ex)
         {
-            string ErrorNr = ex.Message.ToString();
-            if (ErrorNr.Length > 120)
+            string ErrorMessage = ex.Message.ToString();
+            if (ErrorMessage.Length > 120)
             {
-                ErrorNr = ErrorNr.Substring(0, 120);
+                ErrorMessage = ErrorMessage.Substring(0, 120);
             }
-            System.Byte[] ErrorNr_Output = System.Text.Encoding.Unicode.GetBytes(ErrorNr + "\0");
-            System.Runtime.InteropServices.Marshal.Copy(ErrorNr_Output, 0, ErrorOutput, ErrorNr_Output.Length);
+            System.Byte[] ErrorMessage_Output = System.Text.Encoding.Unicode.GetBytes(ErrorMessage + "\0");
+            System.Runtime.InteropServices.Marshal.Copy(ErrorMessage_Output, 0, ErrorOutput, ErrorMessage_Output.Length);
             return DeviceType.Generic;
         }
     }
@@ -770,13 +770,13 @@ class PBEx
         }
         catch (Exception ex)
         {
-            string ErrorNr = ex.Message.ToString();
-            if (ErrorNr.Length > 120)
+            string ErrorMessage = ex.Message.ToString();
+            if (ErrorMessage.Length > 120)
             {
-                ErrorNr = ErrorNr.Substring(0, 120);
+                ErrorMessage = ErrorMessage.Substring(0, 120);
             }
-            System.Byte[] ErrorNr_Output = System.Text.Encoding.Unicode.GetBytes(ErrorNr + "\0");
-            System.Runtime.InteropServices.Marshal.Copy(ErrorNr_Output, 0, ErrorOutput, ErrorNr_Output.Length);
+            System.Byte[] ErrorMessage_Output = System.Text.Encoding.Unicode.GetBytes(ErrorMessage + "\0");
+            System.Runtime.InteropServices.Marshal.Copy(ErrorMessage_Output, 0, ErrorOutput, ErrorMessage_Output.Length);
             return 0;
         }
     }
@@ -791,13 +791,13 @@ class PBEx
         }
         catch (Exception ex)
         {
-            string ErrorNr = ex.Message.ToString();
-            if (ErrorNr.Length > 120)
+            string ErrorMessage = ex.Message.ToString();
+            if (ErrorMessage.Length > 120)
             {
-                ErrorNr = ErrorNr.Substring(0, 120);
+                ErrorMessage = ErrorMessage.Substring(0, 120);
             }
-            System.Byte[] ErrorNr_Output = System.Text.Encoding.Unicode.GetBytes(ErrorNr + "\0");
-            System.Runtime.InteropServices.Marshal.Copy(ErrorNr_Output, 0, ErrorOutput, ErrorNr_Output.Length);
+            System.Byte[] ErrorMessage_Output = System.Text.Encoding.Unicode.GetBytes(ErrorMessage + "\0");
+            System.Runtime.InteropServices.Marshal.Copy(ErrorMessage_Output, 0, ErrorOutput, ErrorMessage_Output.Length);
             return 0;
         }
     }
@@ -812,13 +812,13 @@ class PBEx
         }
         catch (Exception ex)
         {
-            string ErrorNr = ex.Message.ToString();
-            if (ErrorNr.Length > 120)
+            string ErrorMessage = ex.Message.ToString();
+            if (ErrorMessage.Length > 120)
             {
-                ErrorNr = ErrorNr.Substring(0, 120);
+                ErrorMessage = ErrorMessage.Substring(0, 120);
             }
-            System.Byte[] ErrorNr_Output = System.Text.Encoding.Unicode.GetBytes(ErrorNr + "\0");
-            System.Runtime.InteropServices.Marshal.Copy(ErrorNr_Output, 0, ErrorOutput, ErrorNr_Output.Length);
+            System.Byte[] ErrorMessage_Output = System.Text.Encoding.Unicode.GetBytes(ErrorMessage + "\0");
+            System.Runtime.InteropServices.Marshal.Copy(ErrorMessage_Output, 0, ErrorOutput, ErrorMessage_Output.Length);
             return 0;
         }
     }
@@ -833,13 +833,13 @@ class PBEx
         }
         catch (Exception ex)
         {
-            string ErrorNr = ex.Message.ToString();
-            if (ErrorNr.Length > 120)
+            string ErrorMessage = ex.Message.ToString();
+            if (ErrorMessage.Length > 120)
             {
-                ErrorNr = ErrorNr.Substring(0, 120);
+                ErrorMessage = ErrorMessage.Substring(0, 120);
             }
-            System.Byte[] ErrorNr_Output = System.Text.Encoding.Unicode.GetBytes(ErrorNr + "\0");
-            System.Runtime.InteropServices.Marshal.Copy(ErrorNr_Output, 0, ErrorOutput, ErrorNr_Output.Length);
+            System.Byte[] ErrorMessage_Output = System.Text.Encoding.Unicode.GetBytes(ErrorMessage + "\0");
+            System.Runtime.InteropServices.Marshal.Copy(ErrorMessage_Output, 0, ErrorOutput, ErrorMessage_Output.Length);
             return 0;
         }
     }
@@ -854,13 +854,13 @@ class PBEx
         }
         catch (Exception ex)
         {
-            string ErrorNr = ex.Message.ToString();
-            if (ErrorNr.Length > 120)
+            string ErrorMessage = ex.Message.ToString();
+            if (ErrorMessage.Length > 120)
             {
-                ErrorNr = ErrorNr.Substring(0, 120);
+                ErrorMessage = ErrorMessage.Substring(0, 120);
             }
-            System.Byte[] ErrorNr_Output = System.Text.Encoding.Unicode.GetBytes(ErrorNr + "\0");
-            System.Runtime.InteropServices.Marshal.Copy(ErrorNr_Output, 0, ErrorOutput, ErrorNr_Output.Length);
+            System.Byte[] ErrorMessage_Output = System.Text.Encoding.Unicode.GetBytes(ErrorMessage + "\0");
+            System.Runtime.InteropServices.Marshal.Copy(ErrorMessage_Output, 0, ErrorOutput, ErrorMessage_Output.Length);
             return 0;
         }
     }
@@ -875,13 +875,13 @@ class PBEx
         }
         catch (Exception ex)
         {
-            string ErrorNr = ex.Message.ToString();
-            if (ErrorNr.Length > 120)
+            string ErrorMessage = ex.Message.ToString();
+            if (ErrorMessage.Length > 120)
             {
-                ErrorNr = ErrorNr.Substring(0, 120);
+                ErrorMessage = ErrorMessage.Substring(0, 120);
             }
-            System.Byte[] ErrorNr_Output = System.Text.Encoding.Unicode.GetBytes(ErrorNr + "\0");
-            System.Runtime.InteropServices.Marshal.Copy(ErrorNr_Output, 0, ErrorOutput, ErrorNr_Output.Length);
+            System.Byte[] ErrorMessage_Output = System.Text.Encoding.Unicode.GetBytes(ErrorMessage + "\0");
+            System.Runtime.InteropServices.Marshal.Copy(ErrorMessage_Output, 0, ErrorOutput, ErrorMessage_Output.Length);
             return 0;
         }
     }
@@ -895,13 +895,13 @@ class PBEx
         }
         catch (Exception ex)
         {
-            string ErrorNr = ex.Message.ToString();
-            if (ErrorNr.Length > 120)
+            string ErrorMessage = ex.Message.ToString();
+            if (ErrorMessage.Length > 120)
             {
-                ErrorNr = ErrorNr.Substring(0, 120);
+                ErrorMessage = ErrorMessage.Substring(0, 120);
             }
-            System.Byte[] ErrorNr_Output = System.Text.Encoding.Unicode.GetBytes(ErrorNr + "\0");
-            System.Runtime.InteropServices.Marshal.Copy(ErrorNr_Output, 0, ErrorOutput, ErrorNr_Output.Length);
+            System.Byte[] ErrorMessage_Output = System.Text.Encoding.Unicode.GetBytes(ErrorMessage + "\0");
+            System.Runtime.InteropServices.Marshal.Copy(ErrorMessage_Output, 0, ErrorOutput, ErrorMessage_Output.Length);
             return 0;
         }
     }
@@ -917,13 +917,13 @@ class PBEx
         }
         catch (Exception ex)
         {
-            string ErrorNr = ex.Message.ToString();
-            if (ErrorNr.Length > 120)
+            string ErrorMessage = ex.Message.ToString();
+            if (ErrorMessage.Length > 120)
             {
-                ErrorNr = ErrorNr.Substring(0, 120);
+                ErrorMessage = ErrorMessage.Substring(0, 120);
             }
-            System.Byte[] ErrorNr_Output = System.Text.Encoding.Unicode.GetBytes(ErrorNr + "\0");
-            System.Runtime.InteropServices.Marshal.Copy(ErrorNr_Output, 0, ErrorOutput, ErrorNr_Output.Length);
+            System.Byte[] ErrorMessage_Output = System.Text.Encoding.Unicode.GetBytes(ErrorMessage + "\0");
+            System.Runtime.InteropServices.Marshal.Copy(ErrorMessage_Output, 0, ErrorOutput, ErrorMessage_Output.Length);
             return 0;
         }
     }
@@ -937,13 +937,13 @@ class PBEx
         }
         catch (Exception ex)
         {
-            string ErrorNr = ex.Message.ToString();
-            if (ErrorNr.Length > 120)
+            string ErrorMessage = ex.Message.ToString();
+            if (ErrorMessage.Length > 120)
             {
-                ErrorNr = ErrorNr.Substring(0, 120);
+                ErrorMessage = ErrorMessage.Substring(0, 120);
             }
-            System.Byte[] ErrorNr_Output = System.Text.Encoding.Unicode.GetBytes(ErrorNr + "\0");
-            System.Runtime.InteropServices.Marshal.Copy(ErrorNr_Output, 0, ErrorOutput, ErrorNr_Output.Length);
+            System.Byte[] ErrorMessage_Output = System.Text.Encoding.Unicode.GetBytes(ErrorMessage + "\0");
+            System.Runtime.InteropServices.Marshal.Copy(ErrorMessage_Output, 0, ErrorOutput, ErrorMessage_Output.Length);
             return 0;
         }
     }

@@ -125,11 +125,10 @@ class PBEx
             // however often the host calls this.
             System.AppDomain.CurrentDomain.AssemblyResolve -= new ResolveEventHandler(PBEx.CurrentDomain_AssemblyResolve);
             System.AppDomain.CurrentDomain.AssemblyResolve += new ResolveEventHandler(PBEx.CurrentDomain_AssemblyResolve);
-            string Result = "";
-            Result = _ExamineMTP();
+            string Result = _ExamineMTP();
             if (Result.Substring(0, 6) == "Error:")
             {
-                string ErrorMessage = Result.ToString();
+                string ErrorMessage = Result;
                 // The 120-character cap includes the "Error: " prefix. With the added terminator,
                 // at most 242 bytes are written.
                 if (ErrorMessage.Length > 120)
@@ -144,7 +143,7 @@ class PBEx
         }
         catch (Exception ex)
         {
-            string ErrorMessage = ex.Message.ToString();
+            string ErrorMessage = ex.Message;
             if (ErrorMessage.Length > 120)
             {
                 ErrorMessage = ErrorMessage.Substring(0, 120);
@@ -173,7 +172,7 @@ class PBEx
         }
         catch (Exception ex)
         {
-            string ErrorMessage = ex.Message.ToString();
+            string ErrorMessage = ex.Message;
             if (ErrorMessage.Length > 120)
             {
                 ErrorMessage = ErrorMessage.Substring(0, 120);
@@ -197,7 +196,7 @@ class PBEx
         }
         catch (Exception ex)
         {
-            string ErrorMessage = ex.Message.ToString();
+            string ErrorMessage = ex.Message;
             if (ErrorMessage.Length > 120)
             {
                 ErrorMessage = ErrorMessage.Substring(0, 120);
@@ -223,7 +222,7 @@ class PBEx
         }
         catch (Exception ex)
         {
-            string ErrorMessage = ex.Message.ToString();
+            string ErrorMessage = ex.Message;
             if (ErrorMessage.Length > 120)
             {
                 ErrorMessage = ErrorMessage.Substring(0, 120);
@@ -280,7 +279,6 @@ class PBEx
         {
             System.AppDomain.CurrentDomain.AssemblyResolve -= new ResolveEventHandler(PBEx.CurrentDomain_AssemblyResolve);
             System.AppDomain.CurrentDomain.AssemblyResolve += new ResolveEventHandler(PBEx.CurrentDomain_AssemblyResolve);
-            string Result = "";
             bool NewID = false;
             // If slots 1 to 999 all exist, ID stays -1. The array access in _OpenMTP then throws and
             // is reported as an error.
@@ -299,10 +297,10 @@ class PBEx
                     }
                 }
             }
-            Result = _OpenMTP(ID, DeviceName);
+            string Result = _OpenMTP(ID, DeviceName);
             if (Result.Substring(0, 6) == "Error:")
             {
-                string ErrorMessage = Result.ToString();
+                string ErrorMessage = Result;
                 if (ErrorMessage.Length > 120)
                 {
                     ErrorMessage = ErrorMessage.Substring(0, 120);
@@ -319,7 +317,7 @@ class PBEx
         }
         catch (Exception ex)
         {
-            string ErrorMessage = ex.Message.ToString();
+            string ErrorMessage = ex.Message;
             if (ErrorMessage.Length > 120)
             {
                 ErrorMessage = ErrorMessage.Substring(0, 120);
@@ -347,7 +345,7 @@ class PBEx
         }
         catch (Exception ex)
         {
-            string ErrorMessage = ex.Message.ToString();
+            string ErrorMessage = ex.Message;
             if (ErrorMessage.Length > 120)
             {
                 ErrorMessage = ErrorMessage.Substring(0, 120);
@@ -378,7 +376,7 @@ class PBEx
         }
         catch (Exception ex)
         {
-            string ErrorMessage = ex.Message.ToString();
+            string ErrorMessage = ex.Message;
             if (ErrorMessage.Length > 120)
             {
                 ErrorMessage = ErrorMessage.Substring(0, 120);
@@ -413,7 +411,7 @@ class PBEx
                 // GetFileInfo, so they must not be shortened here.
                 PBIDObject[ID].Files.Add(new Files()
                 {
-                    Name = tmp_Directory.ToString(),
+                    Name = tmp_Directory,
                     IsDirectory = true,
                 });
             }
@@ -421,7 +419,7 @@ class PBEx
             {
                 PBIDObject[ID].Files.Add(new Files()
                 {
-                    Name = tmp_File.ToString(),
+                    Name = tmp_File,
                     IsDirectory = false,
                 });
             }
@@ -429,7 +427,7 @@ class PBEx
         }
         catch (Exception ex)
         {
-            string ErrorMessage = ex.Message.ToString();
+            string ErrorMessage = ex.Message;
             if (ErrorMessage.Length > 120)
             {
                 ErrorMessage = ErrorMessage.Substring(0, 120);
@@ -453,7 +451,7 @@ class PBEx
         }
         catch (Exception ex)
         {
-            string ErrorMessage = ex.Message.ToString();
+            string ErrorMessage = ex.Message;
             if (ErrorMessage.Length > 120)
             {
                 ErrorMessage = ErrorMessage.Substring(0, 120);
@@ -481,7 +479,7 @@ class PBEx
         }
         catch (Exception ex)
         {
-            string ErrorMessage = ex.Message.ToString();
+            string ErrorMessage = ex.Message;
             if (ErrorMessage.Length > 120)
             {
                 ErrorMessage = ErrorMessage.Substring(0, 120);
@@ -503,7 +501,7 @@ class PBEx
         }
         catch (Exception ex)
         {
-            string ErrorMessage = ex.Message.ToString();
+            string ErrorMessage = ex.Message;
             if (ErrorMessage.Length > 120)
             {
                 ErrorMessage = ErrorMessage.Substring(0, 120);
@@ -531,7 +529,7 @@ class PBEx
         }
         catch (Exception ex)
         {
-            string ErrorMessage = ex.Message.ToString();
+            string ErrorMessage = ex.Message;
             if (ErrorMessage.Length > 120)
             {
                 ErrorMessage = ErrorMessage.Substring(0, 120);
@@ -552,7 +550,7 @@ class PBEx
         }
         catch (Exception ex)
         {
-            string ErrorMessage = ex.Message.ToString();
+            string ErrorMessage = ex.Message;
             if (ErrorMessage.Length > 120)
             {
                 ErrorMessage = ErrorMessage.Substring(0, 120);
@@ -579,7 +577,7 @@ class PBEx
         }
         catch (Exception ex)
         {
-            string ErrorMessage = ex.Message.ToString();
+            string ErrorMessage = ex.Message;
             if (ErrorMessage.Length > 120)
             {
                 ErrorMessage = ErrorMessage.Substring(0, 120);
@@ -602,7 +600,7 @@ class PBEx
         }
         catch (Exception ex)
         {
-            string ErrorMessage = ex.Message.ToString();
+            string ErrorMessage = ex.Message;
             if (ErrorMessage.Length > 120)
             {
                 ErrorMessage = ErrorMessage.Substring(0, 120);
@@ -636,7 +634,7 @@ class PBEx
         }
         catch (Exception ex)
         {
-            string ErrorMessage = ex.Message.ToString();
+            string ErrorMessage = ex.Message;
             if (ErrorMessage.Length > 120)
             {
                 ErrorMessage = ErrorMessage.Substring(0, 120);
@@ -660,7 +658,7 @@ class PBEx
         }
         catch (Exception ex)
         {
-            string ErrorMessage = ex.Message.ToString();
+            string ErrorMessage = ex.Message;
             if (ErrorMessage.Length > 120)
             {
                 ErrorMessage = ErrorMessage.Substring(0, 120);
@@ -680,7 +678,7 @@ class PBEx
         }
         catch (Exception ex)
         {
-            string ErrorMessage = ex.Message.ToString();
+            string ErrorMessage = ex.Message;
             if (ErrorMessage.Length > 120)
             {
                 ErrorMessage = ErrorMessage.Substring(0, 120);
@@ -705,7 +703,7 @@ class PBEx
         }
         catch (Exception ex)
         {
-            string ErrorMessage = ex.Message.ToString();
+            string ErrorMessage = ex.Message;
             if (ErrorMessage.Length > 120)
             {
                 ErrorMessage = ErrorMessage.Substring(0, 120);
@@ -726,7 +724,7 @@ class PBEx
         }
         catch (Exception ex)
         {
-            string ErrorMessage = ex.Message.ToString();
+            string ErrorMessage = ex.Message;
             if (ErrorMessage.Length > 120)
             {
                 ErrorMessage = ErrorMessage.Substring(0, 120);
@@ -749,7 +747,7 @@ class PBEx
         }
         catch (Exception ex)
         {
-            string ErrorMessage = ex.Message.ToString();
+            string ErrorMessage = ex.Message;
             if (ErrorMessage.Length > 120)
             {
                 ErrorMessage = ErrorMessage.Substring(0, 120);
@@ -770,7 +768,7 @@ class PBEx
         }
         catch (Exception ex)
         {
-            string ErrorMessage = ex.Message.ToString();
+            string ErrorMessage = ex.Message;
             if (ErrorMessage.Length > 120)
             {
                 ErrorMessage = ErrorMessage.Substring(0, 120);
@@ -791,7 +789,7 @@ class PBEx
         }
         catch (Exception ex)
         {
-            string ErrorMessage = ex.Message.ToString();
+            string ErrorMessage = ex.Message;
             if (ErrorMessage.Length > 120)
             {
                 ErrorMessage = ErrorMessage.Substring(0, 120);
@@ -812,7 +810,7 @@ class PBEx
         }
         catch (Exception ex)
         {
-            string ErrorMessage = ex.Message.ToString();
+            string ErrorMessage = ex.Message;
             if (ErrorMessage.Length > 120)
             {
                 ErrorMessage = ErrorMessage.Substring(0, 120);
@@ -833,7 +831,7 @@ class PBEx
         }
         catch (Exception ex)
         {
-            string ErrorMessage = ex.Message.ToString();
+            string ErrorMessage = ex.Message;
             if (ErrorMessage.Length > 120)
             {
                 ErrorMessage = ErrorMessage.Substring(0, 120);
@@ -854,7 +852,7 @@ class PBEx
         }
         catch (Exception ex)
         {
-            string ErrorMessage = ex.Message.ToString();
+            string ErrorMessage = ex.Message;
             if (ErrorMessage.Length > 120)
             {
                 ErrorMessage = ErrorMessage.Substring(0, 120);
@@ -875,7 +873,7 @@ class PBEx
         }
         catch (Exception ex)
         {
-            string ErrorMessage = ex.Message.ToString();
+            string ErrorMessage = ex.Message;
             if (ErrorMessage.Length > 120)
             {
                 ErrorMessage = ErrorMessage.Substring(0, 120);
@@ -895,7 +893,7 @@ class PBEx
         }
         catch (Exception ex)
         {
-            string ErrorMessage = ex.Message.ToString();
+            string ErrorMessage = ex.Message;
             if (ErrorMessage.Length > 120)
             {
                 ErrorMessage = ErrorMessage.Substring(0, 120);
@@ -917,7 +915,7 @@ class PBEx
         }
         catch (Exception ex)
         {
-            string ErrorMessage = ex.Message.ToString();
+            string ErrorMessage = ex.Message;
             if (ErrorMessage.Length > 120)
             {
                 ErrorMessage = ErrorMessage.Substring(0, 120);
@@ -937,7 +935,7 @@ class PBEx
         }
         catch (Exception ex)
         {
-            string ErrorMessage = ex.Message.ToString();
+            string ErrorMessage = ex.Message;
             if (ErrorMessage.Length > 120)
             {
                 ErrorMessage = ErrorMessage.Substring(0, 120);
